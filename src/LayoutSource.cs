@@ -38,8 +38,9 @@ namespace BattleTactics
         /// <summary>The newest layout, for the screen that opens now.</summary>
         internal static Dictionary<string, int> ForDisplay()
         {
-            // Offline display uses the in-memory copy without rereading the file.
-            if (!OnlineSession.IsActive) return FormationStore.Layout;
+            // Offline, the menu rereads the file as a fight does, so hand edits show and a drag
+            // builds on them.
+            if (!OnlineSession.IsActive) return ForPlacement();
             OnlineLink.EnsureAttached();
             return OnlineLink.Timeline.Latest();
         }

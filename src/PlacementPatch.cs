@@ -43,12 +43,16 @@ namespace BattleTactics
         static bool Prefix(Entity pEntity, List<Entity> pAllTiles, eLoadVenueGridRules pLoadRule,
             List<Entity> pVacantTiles, List<Entity> pAllCharacters)
         {
-            if (!Plugin.Enabled.Value || pLoadRule != eLoadVenueGridRules.Update)
+            if (pLoadRule != eLoadVenueGridRules.Update)
                 return true;
 
             try
             {
                 StartBatchIfNew(pAllCharacters);
+                // Read after the batch has reloaded the config file, so a hand edit applies to the
+                // whole fight.
+                if (!Plugin.Enabled.Value)
+                    return true;
 
                 Dictionary<string, Entity> plan = PlanFor(pEntity, pAllTiles, pVacantTiles, pAllCharacters);
                 // The tile is checked for vacancy again because the prefix runs once per unit, and
