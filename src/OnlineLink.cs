@@ -309,6 +309,9 @@ namespace BattleTactics
         {
             try
             {
+                // A join can be the first news of a new room, whose joiner must not get the last
+                // room's layout.
+                ResetOnNewSession();
                 NetworkData network = RouterHelper.Env?.NetworkData;
                 if (network != null && network.IsHost && !Timeline.IsEmpty)
                 {

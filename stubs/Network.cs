@@ -2,7 +2,8 @@
  * Stand-in for the game's online play and its relay server, which cannot be had here: the network
  * data the host's part sets, the game's own message registration that records ordered actions,
  * and rooms held in this process. A message sent to a room reaches every connection in it, the
- * sender's own included, and a connection that joins a room is announced to those already there.
+ * sender's own included, in the order sent, and a connection that joins a room is announced to
+ * those already there.
  */
 using System;
 using System.Collections.Generic;
@@ -77,6 +78,8 @@ public static class NetworkHelper
 public sealed class RoomConnection : IConnectionAdapter
 {
     private static readonly Dictionary<string, List<RoomConnection>> rooms = new Dictionary<string, List<RoomConnection>>();
+    private static readonly Queue<Action> deliveries = new Queue<Action>();
+    private static bool isDelivering;
     private string roomId;
 
     public event EventHandler<NetworkMessageEventArgs> OnMessageReceived;
@@ -93,11 +96,22 @@ public sealed class RoomConnection : IConnectionAdapter
             member.OnRemotePlayerConnectToRoom?.Invoke(member, pUsername, pUsername + "-connection").Wait();
     }
 
+    /// <summary>Queues the message for every member; a message sent while one is handled arrives after it, in order.</summary>
     public bool SendMessage(Dictionary<string, object> pMessage, bool pIsReliable)
     {
         if (roomId == null) return false;
         foreach (RoomConnection member in rooms[roomId].ToList())
-            member.OnMessageReceived?.Invoke(member, new NetworkMessageEventArgs(pMessage));
+            deliveries.Enqueue(() => member.OnMessageReceived?.Invoke(member, new NetworkMessageEventArgs(pMessage)));
+        if (isDelivering) return true;
+        isDelivering = true;
+        try
+        {
+            while (deliveries.Count > 0) deliveries.Dequeue()();
+        }
+        finally
+        {
+            isDelivering = false;
+        }
         return true;
     }
 
