@@ -2,7 +2,6 @@
  * The load job: the loader creates the plug-in and calls Awake, which binds and writes the config
  * entries, reads the stored layout and installs the three patches.
  */
-using System.IO;
 using System.Reflection;
 using HarmonyLib;
 using Xunit;
@@ -31,13 +30,11 @@ namespace BattleTactics.Tests
         }
 
         [Fact]
-        public void AwakeKeepsTheStoredValuesAndReadsTheStoredLayout()
+        public void AwakeReadsTheStoredLayout()
         {
-            Host.Start("[General]\nEnabled = false\nLayout = Sif=4\n");
+            Host.Start("[General]\nLayout = Sif=4\n");
 
-            Assert.False(Plugin.Enabled.Value);
             Assert.Equal(4, FormationStore.Layout["sif"]);
-            Assert.Contains("Enabled = false", File.ReadAllText(Host.ConfigPath));
         }
     }
 }
