@@ -57,7 +57,7 @@ namespace UnityEngine.UIElements
     public enum Position { Relative, Absolute }
     public enum PickingMode { Position, Ignore }
     public enum TrickleDown { NoTrickleDown, TrickleDown }
-    public enum MouseButton { LeftMouse = 0, RightMouse = 1 }
+    public enum MouseButton { LeftMouse = 0 }
     public enum StyleKeyword { Null }
 
     /// <summary>An inline length; null when unset, so the stylesheet applies.</summary>

@@ -115,7 +115,7 @@ public static class VenueViewHelper
 public static class EncounterMenuViewHelper2
 {
     /// <summary>The size the game's style sheet gives a portrait.</summary>
-    public static readonly Vector2 PortraitSize = new Vector2(80, 100);
+    private static readonly Vector2 PortraitSize = new Vector2(80, 100);
 
     /// <summary>
     /// Builds the menu in the template, replacing any earlier one. The portraits arrive on the
