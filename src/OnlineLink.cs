@@ -3,9 +3,10 @@
  * registration, or EnsureAttached, subscribes each connection once. Every incoming message, and
  * each player's join, first resets state when the room or reload changes; a message then triggers
  * the one-off sync, and either records an ordered action index or reads a layout or request
- * message of the form kind|reloadId|body. A layout is stamped into Timeline and raises LayoutSource.Changed, and the
- * host also remembers it. The host answers requests and late joiners with the newest layout, and
- * in a fresh session offers its remembered hosted layout if the room has none.
+ * message of the form kind|reloadId|body. A layout is stamped into Timeline and raises
+ * LayoutSource.Changed, and the host also remembers it. The host answers requests and late joiners
+ * with the newest layout, and in a fresh session offers its remembered hosted layout if the room
+ * has none.
  */
 using System;
 using System.Collections.Generic;
