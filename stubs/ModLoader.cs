@@ -66,7 +66,7 @@ namespace BepInEx.Configuration
     {
         private readonly string path;
         private readonly FileIniDataParser parser = new FileIniDataParser();
-        private readonly List<Action> reloaders = new List<Action>();
+        private readonly List<Func<bool>> reloaders = new List<Func<bool>>();
         private IniData data;
 
         public ConfigFile(string path)
@@ -80,18 +80,16 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             ConfigEntry<T> entry = new ConfigEntry<T>(this, section, key, defaultValue);
-            Action reload = () =>
+            // Takes the stored value, if the file holds one.
+            Func<bool> reload = () =>
             {
                 KeyData stored = data.Sections.ContainsSection(section) ? data[section].GetKeyData(key) : null;
                 if (stored != null)
                     entry.SetQuietly((T)Convert.ChangeType(stored.Value, typeof(T), CultureInfo.InvariantCulture));
+                return stored != null;
             };
             reloaders.Add(reload);
-            if (data.Sections.ContainsSection(section) && data[section].ContainsKey(key))
-            {
-                reload();
-            }
-            else
+            if (!reload())
             {
                 Write(section, key, defaultValue);
                 data[section].GetKeyData(key).Comments.Add(" " + description);
@@ -104,7 +102,7 @@ namespace BepInEx.Configuration
         public void Reload()
         {
             data = parser.ReadFile(path);
-            foreach (Action reload in reloaders) reload();
+            foreach (Func<bool> reload in reloaders) reload();
         }
 
         internal void Write(string section, string key, object value)
