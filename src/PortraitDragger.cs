@@ -195,10 +195,12 @@ namespace BattleTactics
         {
             VisualElement portrait = grabbed;
             grabbed = null;
+            // Cleared first, as in Release, so the capture-out event this raises finds no grab.
+            portrait?.ReleasePointer(pointerId);
 
             // A portrait that was grabbed but never lifted did not leave its row, so only the grab
-            // is dropped. A lifted one goes through Drop with -1, which re-arranges without moving
-            // it.
+            // and capture are dropped. A lifted one goes through Drop with -1, which re-arranges
+            // without moving it.
             if (portrait != null && isDragging)
                 Drop(portrait, -1);
         }

@@ -129,11 +129,13 @@ namespace BattleTactics.Tests
     /// <summary>An encounter menu shown on a panel of its own.</summary>
     public sealed class Menu
     {
-        private readonly Panel panel = new Panel();
+        private readonly Panel panel;
         private readonly VisualElement template = new VisualElement { stylesheetSize = new Vector2(800, 600) };
 
-        internal Menu(List<Entity> party, bool isViewOnly = false)
+        /// <summary>Shows the menu in a new template, on a panel of its own or below another menu's.</summary>
+        internal Menu(List<Entity> party, bool isViewOnly = false, Menu beside = null)
         {
+            panel = beside?.panel ?? new Panel();
             panel.visualTree.Add(template);
             EncounterMenuViewHelper2.Show(template, party.Select(unit => (unit, true)).ToList(), isViewOnly);
             Wait();

@@ -65,6 +65,20 @@ namespace BattleTactics.Tests
         }
 
         [Fact]
+        public void AMenuShownWhileAPortraitIsHeldCanBeDragged()
+        {
+            Host.Start();
+            List<Entity> party = Host.Party("Sif", "Boggart", "Maren");
+            Menu menu = new Menu(party);
+            menu.Press(menu.Center(0));
+
+            Menu next = new Menu(party, beside: menu);
+            next.Drag(0, 4);
+
+            Assert.Equal("Sif=4;Boggart=1;Maren=2", Host.Entry("Layout"));
+        }
+
+        [Fact]
         public void ALayoutRelayedMidDragIsShownAfterTheDrop()
         {
             Host.Start();
