@@ -126,7 +126,7 @@ namespace BattleTactics.Tests
         }, true);
     }
 
-    /// <summary>An encounter menu shown on a panel of its own.</summary>
+    /// <summary>An encounter menu shown in a template of its own, on a panel that is ticked and sent pointer events.</summary>
     public sealed class Menu
     {
         private readonly Panel panel;

@@ -1,7 +1,8 @@
 /*
  * The encounter menu job: the party's portraits come up in the layout's order, and in an editable
  * menu a drag onto another slot swaps the units and saves the layout, which the next fight uses.
- * Then the drags that must change nothing, a layout that arrives mid-drag, and a view-only menu.
+ * Then the drags that must change nothing, a menu shown while a portrait is held, a layout that
+ * arrives mid-drag, and a view-only menu.
  */
 using System;
 using System.Collections.Generic;
