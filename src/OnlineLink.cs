@@ -116,7 +116,7 @@ namespace BattleTactics
                 string text = string.Join(
                     FieldSeparator.ToString(), kind, network.CurrentReloadId, body);
                 return network.Connection.SendMessage(
-                    new System.Collections.Generic.Dictionary<string, object> { { MessageKey, text } }, false);
+                    new Dictionary<string, object> { { MessageKey, text } }, false);
             }
             catch (Exception error)
             {
@@ -151,7 +151,7 @@ namespace BattleTactics
         {
             try
             {
-                System.Collections.Generic.Dictionary<string, object> message = args?.Message;
+                Dictionary<string, object> message = args?.Message;
                 if (message == null) return;
                 // Runs before anything else on every message, so layouts from an earlier room are
                 // cleared before this message is handled.
@@ -176,7 +176,7 @@ namespace BattleTactics
             }
         }
 
-        private static void NoteOrderedAction(System.Collections.Generic.Dictionary<string, object> message)
+        private static void NoteOrderedAction(Dictionary<string, object> message)
         {
             if (message.TryGetValue(NetworkHelper.ORDERED_GAME_ACTION_INDEX_KEY, out object value)
                 && value is int messageIndex)
@@ -267,7 +267,7 @@ namespace BattleTactics
                 SendMessage(RequestKind, string.Empty);
                 return;
             }
-            System.Collections.Generic.Dictionary<string, int> hosted = FormationStore.LoadHosted();
+            Dictionary<string, int> hosted = FormationStore.LoadHosted();
             // The host offers only when it has a remembered layout and the room has received none,
             // so it never overrides a layout already offered.
             if (hosted.Count == 0 || !Timeline.IsEmpty) return;
