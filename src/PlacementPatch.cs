@@ -57,7 +57,7 @@ namespace BattleTactics
                 Dictionary<string, Entity> plan = PlanFor(pEntity, pAllTiles, pVacantTiles, pAllCharacters);
                 // The tile is checked for vacancy again because the prefix runs once per unit, and
                 // earlier units may already have taken tiles.
-                if (plan  is not null && plan.TryGetValue(pEntity.Guid, out Entity tile) && pVacantTiles.Contains(tile))
+                if (plan is not null && plan.TryGetValue(pEntity.Guid, out Entity tile) && pVacantTiles.Contains(tile))
                 {
                     VenueHelper.SetTilePosition(pEntity, tile.Get<VenueComponent>().TilePosition);
                     // Removed so that later units, whether placed here or by the game, see this
