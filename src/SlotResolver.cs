@@ -63,10 +63,10 @@ namespace BattleTactics
         }
 
         private static bool IsFreeSlot(int slot, HashSet<int> takenSlots) =>
-            slot >= 0 && slot < 8 && !takenSlots.Contains(slot);
+            slot >= 0 && slot < PartyGrid.SlotCount && !takenSlots.Contains(slot);
 
         private static int LowestFreeSlot(HashSet<int> takenSlots) =>
-            Enumerable.Range(0, 8).First(slot => !takenSlots.Contains(slot));
+            Enumerable.Range(0, PartyGrid.SlotCount).First(slot => !takenSlots.Contains(slot));
 
         private static void Take(Entity unit, int slot, Dictionary<string, int> slotByUnit, HashSet<int> takenSlots)
         {
