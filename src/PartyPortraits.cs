@@ -127,7 +127,7 @@ namespace BattleTactics
             // turn leaves the children in slot order. Example: with units in slots 5, 0 and 2,
             // slots 1, 3, 4, 6 and 7 take the five unowned portraits in their found order.
             for (int slot = 0; slot < GridSize; slot++)
-                Container.Insert(slot, bySlot.TryGetValue(slot, out VisualElement unit) ? unit : extras.Dequeue());
+                Container.Insert(slot, bySlot.TryGetValue(slot, out VisualElement owned) ? owned : extras.Dequeue());
         }
 
         internal void MoveTo(VisualElement portrait, int targetSlot)
