@@ -1,5 +1,5 @@
 /*
- * The load job: the loader creates the plug-in and calls Awake, which binds and writes the config
+ * Loading: the loader creates the plug-in and calls Awake, which binds and writes the config
  * entries, reads the stored layout and installs the three patches.
  */
 using System.Reflection;

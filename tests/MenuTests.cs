@@ -1,5 +1,5 @@
 /*
- * The encounter menu job: the party's portraits come up in the layout's order, and in an editable
+ * The encounter menu: the party's portraits come up in the layout's order, and in an editable
  * menu a drag onto another slot swaps the units and saves the layout, which the next fight uses.
  * Then the drags that must change nothing, a menu shown while a portrait is held, a layout that
  * arrives mid-drag, and a view-only menu.

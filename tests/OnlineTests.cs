@@ -1,5 +1,5 @@
 /*
- * The online jobs: a drag is relayed through the room, stamped, and used by the menu and by the
+ * Online play: a drag is relayed through the room, stamped, and used by the menu and by the
  * fights that follow it; the sync asks, answers, greets late joiners, offers the remembered hosted
  * layout and starts over in a new session. Then the timeline's stamps and the messages ignored.
  */

@@ -1,5 +1,5 @@
 /*
- * The placement job: a fight loaded with the Update rule puts the party on the tiles of its saved
+ * Fight placement: a fight loaded with the Update rule puts the party on the tiles of its saved
  * layout's slots, reread from the config file for each fight, and leaves everything the plan
  * declines to the base game's placement. Then the rules it rests on: the layout text, contested
  * pins, unit keys and the grid's shape.
