@@ -108,8 +108,9 @@ namespace BattleTactics.Tests
         public void MessagesOfAnotherReloadOrUnknownKindAreIgnoredAndLogged(object text, string reason)
         {
             var log = Host.Start();
-            Host.GoOnline(isHost: true, "foreign-" + reason.Length + text);
-            OtherPlayer other = new OtherPlayer("foreign-" + reason.Length + text);
+            string room = "foreign-" + text;
+            Host.GoOnline(isHost: true, room);
+            OtherPlayer other = new OtherPlayer(room);
             other.SendOrderedAction(0);
 
             other.Send(text);
